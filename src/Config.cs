@@ -15,8 +15,8 @@ public sealed record EBelgeAccessResult(string? Token, string? Error, bool Retry
     /// <summary>
     /// Token is always null on failure, so callers should test Error rather than Token.
     /// </summary>
-    public static EBelgeAccessResult Fail(string error, bool retryable, string? reason)
-        => new(null, error, retryable, reason);
+    public static EBelgeAccessResult Fail(string error, bool retry, string? reason)
+        => new(null, error, retry, reason);
 }
 
 /// <summary>Bir servis çağrısının sonucu.</summary>
@@ -40,8 +40,8 @@ public sealed record EBelgeResult<T>(
     public static EBelgeResult<T> Ok(T data, int? status, string? raw)
         => new(data, null, false, status, raw);
 
-    public static EBelgeResult<T> Fail(string error, bool retryable, int? status = null, string? raw = null, string? reason = null)
-        => new(default, error, retryable, status, raw, reason);
+    public static EBelgeResult<T> Fail(string error, bool retry, string? reason = null, int? status = null, string? raw = null)
+        => new(default, error, retry, status, raw, reason);
 
     /// <summary>
     /// Carries the failure over to another payload type; Data is always dropped, so use this only

@@ -511,9 +511,9 @@ public class EBelgeClient
             // Every call goes through AuthenticateAsync first. Normally this is a cache hit, and
             // it only reaches the login endpoint once the cached token is inside the margin.
             var access = await AuthenticateAsync(credentials, ct);
-            if (!access.Success)
+            if (access.Error is not null)
             {
-                return EBelgeResult<T>.Fail(access.Message, access.Retry, access.Reason);
+                return EBelgeResult<T>.Fail(access.Error, access.Retryable, access.Reason);
             }
 
             using var request = new HttpRequestMessage(HttpMethod.Post, _options.BaseUrl!.TrimEnd('/') + path)
@@ -521,7 +521,7 @@ public class EBelgeClient
                 Content = new StringContent(
                     JsonSerializer.Serialize(body, WireJson), System.Text.Encoding.UTF8, "application/json"),
             };
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", access.Jeton);
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", access.Token);
 
             using var response = await _http.SendAsync(request, ct);
             var raw = await response.Content.ReadAsStringAsync(ct);
@@ -532,7 +532,7 @@ public class EBelgeClient
             // as a non-retryable "rejected".
             if (status == 404 && notFound is not null)
             {
-                return EBelgeResult<T>.Ok(notFound());
+                return EBelgeResult<T>.Ok(notFound(), status, raw);
             }
 
             // Status 500 and above is retryable, while 400–499 is not. The order matters, because
@@ -581,7 +581,7 @@ public class EBelgeClient
                     "e-Belge servisi data alanını döndürmedi.", "unreachable");
             }
 
-            return EBelgeResult<T>.Ok(read(data));
+            return EBelgeResult<T>.Ok(read(data), status, raw);
         }
         catch (EBelgeDataException ex)
         {

@@ -3,6 +3,33 @@ using System.Collections.Generic;
 
 namespace Dravidor.Gib;
 
+/// <summary>e-Belge ürünü; numarası entegratöre <c>product</c> olarak gider.</summary>
+public enum EBelgeProduct
+{
+    EInvoice = 1,
+    EArchive = 2,
+}
+
+/// <summary>İndirilecek dosyanın türü (<c>documentType</c>).</summary>
+public enum EBelgeFileType
+{
+    Xml = 1,
+}
+
+/// <summary>Alıcının e-Fatura kullanıcı durumu.</summary>
+public enum EBelgeCustomerState
+{
+    Enable = 1,
+}
+
+/// <summary>Kuyruktaki isteğin durumu.</summary>
+public enum EBelgeQueueState
+{
+    Unanswered,
+    Acknowledged,
+    Error,
+}
+
 public sealed record EBelgeQueueStatus(
     string? RequestId,
     EBelgeQueueState State,

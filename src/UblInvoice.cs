@@ -1,5 +1,14 @@
 namespace Dravidor.Gib;
 
+/// <summary>Faturanın GİB senaryosu.</summary>
+public enum UblProfile
+{
+    EArchive,
+    Basic,
+    Commercial,
+    Energy,
+}
+
 /// <summary>UBL-TR olarak yazılacak fatura.</summary>
 public sealed record UblInvoice(
     string Ettn,
