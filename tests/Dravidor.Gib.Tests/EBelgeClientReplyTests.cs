@@ -83,7 +83,7 @@ public class EBelgeClientReplyTests
         clock.Now += TimeSpan.FromSeconds(1);
         var renewed = await client.AuthenticateAsync(Account, default);
 
-        Assert.Equal(["t1", "t1", "t2"], new[] { first.Token, cached.Token, renewed.Token });
+        Assert.Equal(("t1", "t1", "t2"), (first.Token, cached.Token, renewed.Token));
         Assert.Equal(2, handler.Paths.Count);
     }
 
