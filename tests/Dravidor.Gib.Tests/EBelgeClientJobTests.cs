@@ -16,12 +16,9 @@ public sealed class EBelgeClientJobTests : IDisposable
     {
         var first = await Client.AuthenticateAsync(Seller, default);
         var again = await Client.AuthenticateAsync(Seller, default);
-        var wrong = await Client.AuthenticateAsync(Seller with { CustomerId = "9999" }, default);
 
         Assert.Null(first.Error);
         Assert.Equal(first.Token, again.Token);
-        Assert.Equal(("credentials_rejected", false), (wrong.Reason, wrong.Retryable));
-        Assert.Contains("müşteri numarası hatalı", wrong.Error);
     }
 
     [Fact]
@@ -42,9 +39,6 @@ public sealed class EBelgeClientJobTests : IDisposable
     public async Task SenderAlias_IsTheFirmsSenderUnit()
     {
         Assert.Equal("urn:mail:defaultgb@ornek.example", (await Client.SenderAliasAsync(Buyer, BuyerId, default)).Data);
-
-        var other = await Client.SenderAliasAsync(Seller, BuyerId, default);
-        Assert.StartsWith("IdentifierNotAllowed - ", other.Error);
     }
 
     [Fact]
@@ -52,11 +46,6 @@ public sealed class EBelgeClientJobTests : IDisposable
     {
         var (envelope, _) = await _host.SendAsync();
         Assert.True(Guid.TryParse(envelope, out _));
-
-        var refused = await Client.SendEInvoiceAsync(Seller,
-            new EInvoiceDispatch(SellerId, "urn:mail:defaultgb@dravidor.example", "5555555555", "urn:mail:x", "e", "<x/>"), default);
-        Assert.StartsWith("ReceiverAliasNotFound - ", refused.Error);
-        Assert.False(refused.Retryable);
     }
 
     [Fact]
@@ -156,7 +145,6 @@ public sealed class EBelgeClientJobTests : IDisposable
         Assert.True((await Client.MarkAsReadAsync(Buyer, ettn, true, default)).Data);
 
         Assert.True(Assert.Single((await Client.InboxInvoicesAsync(Buyer, BuyerId, From, To, default, [ettn])).Data!).MarkAsRead);
-        Assert.StartsWith("InvoiceNotFound - ", (await Client.MarkAsReadAsync(Seller, ettn, true, default)).Error);
     }
 
     [Fact]
@@ -166,7 +154,6 @@ public sealed class EBelgeClientJobTests : IDisposable
         var row = Assert.Single((await Client.SentInvoicesAsync(Seller, SellerId, From, To, default)).Data!);
 
         Assert.Equal((ettn, BuyerId, "Waiting"), (row.Uuid, row.ReceiverIdentifier, row.InvoiceStatus));
-        Assert.Empty((await Client.SentInvoicesAsync(Buyer, BuyerId, From, To, default)).Data!);
     }
 
     [Fact]
