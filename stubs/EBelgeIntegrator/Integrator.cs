@@ -109,12 +109,12 @@ public sealed class Integrator(IntegratorSettings settings, TimeProvider clock)
         string? error = null;
         try
         {
-            var documents = invoices.Select(d => XDocument.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(d.Document ?? "")))).ToList();
-            documents.ForEach(d => UblFacts.Read(d));
-            foreach (var document in documents)
+            // Every document is read before any is numbered, so a failed request uses no number.
+            var documents = invoices.Select(d => XDocument.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(d.Document ?? ""))))
+                .Select(document => (document, facts: UblFacts.Read(document))).ToList();
+            foreach (var (document, read) in documents)
             {
-                Number(firm, product, document);
-                var facts = UblFacts.Read(document);
+                var facts = read with { Number = Number(firm, product, document) };
                 _invoices.Add(new StoredInvoice(facts.Uuid, requestId, product, firm.Identifier, receiver, Save(document), facts, now));
                 numbers.Add((facts.Number, facts.Uuid));
             }
@@ -126,14 +126,16 @@ public sealed class Integrator(IntegratorSettings settings, TimeProvider clock)
         _queue[requestId] = new QueuedRequest(requestId, product, firm.Identifier, now, error, numbers);
     }
 
-    // A placeholder ID gets the next number of the firm's series for that product, prefix and year.
-    private void Number(FirmSettings firm, EBelgeProduct product, XDocument document)
+    // A placeholder ID gets the next number of the firm's series for that product, prefix and year;
+    // answers the document's number.
+    private string Number(FirmSettings firm, EBelgeProduct product, XDocument document)
     {
         var id = document.Root!.Element(UblFacts.Cbc + "ID")!;
-        if (Placeholder.Match(id.Value) is not { Success: true } match) return;
+        if (Placeholder.Match(id.Value) is not { Success: true } match) return id.Value;
         var key = (firm.Identifier, (int)product, match.Groups[1].Value, match.Groups[2].Value);
         _series[key] = _series.GetValueOrDefault(key) + 1;
         id.Value = DocumentNo(key.Item3, key.Item4, _series[key]);
+        return id.Value;
     }
 
     private static string DocumentNo(string prefix, string year, long counter) => $"{prefix}{year}{counter:D9}";
