@@ -303,7 +303,7 @@ public class EBelgeClient
                 senderIdentifier = dispatch.SenderIdentifier,
                 receiverIdentifier = dispatch.ReceiverIdentifier,
                 signingType = "SignsByWithIntegrator",
-                invoices = new { id = dispatch.Ettn, document = Base64(dispatch.Xml) },
+                invoices = new[] { new { id = dispatch.Ettn, document = Base64(dispatch.Xml) } },
                 reportDefinition = new { type = "ELEKTRONIK" },
             }, ct,
             (data) => new EBelgeSendReceipt(Str(data, "uuid") ?? Str(data, "UUID") ?? dispatch.Ettn));

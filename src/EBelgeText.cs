@@ -20,9 +20,9 @@ public static class EBelgeText
 
         try
         {
-            // The text is cut to 300 characters before parsing, so a longer JSON reply usually
-            // fails to parse and the catch returns the cut raw text instead.
-            using var doc = JsonDocument.Parse(raw);
+            // The whole reply is parsed, so a JSON reply longer than 300 characters still gives its
+            // message; only the raw fallback is cut.
+            using var doc = JsonDocument.Parse(text!);
             if (doc.RootElement.ValueKind != JsonValueKind.Object) return raw;
             foreach (string key in new[] { "message", "error_description", "error", "title" })
             {

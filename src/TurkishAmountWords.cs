@@ -39,9 +39,10 @@ public static class TurkishAmountWords
 
         var sb = new System.Text.StringBuilder();
         if (negative) sb.Append("Eksi");
-        // When only cents are present, the zero whole part and its unit are left out. For example,
-        // 0.50 TRY gives "ElliKuruş" rather than a "SıfırTürkLirası" prefix.
-        sb.Append(whole == 0 && cents > 0 ? "" : Words(whole)).Append(whole == 0 && cents > 0 ? "" : unit);
+        // When only cents are present and written, the zero whole part and its unit are left out.
+        // For example, 0.50 TRY gives "ElliKuruş" rather than a "SıfırTürkLirası" prefix.
+        bool centsOnly = whole == 0 && cents > 0 && minor.Length > 0;
+        sb.Append(centsOnly ? "" : Words(whole)).Append(centsOnly ? "" : unit);
         if (cents > 0 && minor.Length > 0) sb.Append(Words(cents)).Append(minor);
         return sb.ToString();
     }

@@ -270,10 +270,10 @@ public static class UblTrWriter
 
     private static void Address(XmlWriter x, UblParty party)
     {
-        // When only one of city or district is set, it is used for both. A whitespace-only value
-        // is not null, so it does not trigger the fallback and is written as an empty string.
-        var city = (party.City ?? party.District ?? "").Trim();
-        var district = (party.District ?? party.City ?? "").Trim();
+        // When only one of city or district is set, it is used for both; a blank value counts as
+        // not set.
+        var city = (string.IsNullOrWhiteSpace(party.City) ? party.District ?? "" : party.City).Trim();
+        var district = (string.IsNullOrWhiteSpace(party.District) ? party.City ?? "" : party.District).Trim();
 
         x.WriteStartElement("cac", "PostalAddress", Cac);
         if (!string.IsNullOrWhiteSpace(party.Street)) Basic(x, "StreetName", party.Street.Trim());

@@ -96,8 +96,8 @@ public sealed class Integrator(IntegratorSettings settings, TimeProvider clock)
     {
         Own(firm, body.SenderIdentifier);
         RequireProduct(firm, EBelgeProduct.EArchive);
-        if (body.Invoices is not { Id: { Length: > 0 } uuid } invoice) throw new Refused("DocumentMissing", "Gönderilecek belge yok.");
-        Enqueue(uuid, EBelgeProduct.EArchive, firm, body.ReceiverIdentifier ?? "", [invoice]);
+        if (body.Invoices is not [{ Id: { Length: > 0 } uuid }, ..] invoices) throw new Refused("DocumentMissing", "Gönderilecek belge yok.");
+        Enqueue(uuid, EBelgeProduct.EArchive, firm, body.ReceiverIdentifier ?? "", invoices);
         return new { uuid };
     }
 

@@ -43,7 +43,7 @@ public sealed class Refused(string code, string message) : Exception(message)
 public sealed record IdentifierBody(string? Identifier);
 public sealed record SentDocument(string? Id, string? Document);
 public sealed record EInvoiceSendBody(string? SenderIdentifier, string? SenderAlias, string? ReceiverIdentifier, string? ReceiverAlias, SentDocument[]? Invoices);
-public sealed record EArchiveSendBody(string? SenderIdentifier, string? ReceiverIdentifier, SentDocument? Invoices);
+public sealed record EArchiveSendBody(string? SenderIdentifier, string? ReceiverIdentifier, SentDocument[]? Invoices);
 public sealed record QueueBody(string[]? RequestIds);
 public sealed record LastStatusBody(string? SenderIdentifier, string[]? InvoiceUuids);
 public sealed record DocumentNoBody(int Product, string? Prefix, string? Year);

@@ -8,6 +8,11 @@ public class EBelgeTextTests
             EBelgeText.Readable("""{ "success": false, "message": " Fatura numarası kullanılmış. " }"""));
 
     [Fact]
+    public void Readable_TakesMessageFromJsonLongerThanTheCut()
+        => Assert.Equal("Belge reddedildi.",
+            EBelgeText.Readable($$"""{ "detail": "{{new string('x', 400)}}", "message": "Belge reddedildi." }"""));
+
+    [Fact]
     public void Readable_CutsHtmlAndOtherRepliesToText()
     {
         Assert.Equal("502 Bad Gateway nginx",

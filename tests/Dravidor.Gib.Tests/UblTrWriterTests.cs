@@ -35,6 +35,9 @@ public class UblTrWriterTests
         Assert.Equal(["0.1", "10.00", "100.00"], [Values("MultiplierFactorNumeric")[0], Values("Amount")[0], Values("BaseAmount")[0]]);
         Assert.Equal("351", Values("TaxExemptionReasonCode")[0]);
         Assert.Equal("113.00", Values("PayableAmount")[0]);
+
+        var blankCity = invoice with { Customer = invoice.Customer with { City = " " } };
+        Assert.Equal("Kadıköy", XDocument.Parse(UblTrWriter.Write(blankCity)).Descendants(Cbc + "CityName").Last().Value);
     }
 
     [Fact]
